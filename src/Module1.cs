@@ -22,7 +22,6 @@ class Module1
   internal static string Username()
   {
     string that = null;
-    that = null;
     // The first non-empty value wins; "unknown" is used only if all three are empty.
     that = System.Environment.GetEnvironmentVariable("CONDOR_MAIL_USER");
     if(that != null && that.Length > 0) {
@@ -47,8 +46,7 @@ class Module1
 
   internal static int main(string[] args)
   {
-    List<MailAddress> to = null;
-    to = new List<MailAddress>();
+    List<MailAddress> to = new List<MailAddress>();
     string subject = "";
     string from = Username() + "@" + Dns.GetHostName();
     string host = "127.0.0.1";
