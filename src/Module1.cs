@@ -50,7 +50,6 @@ class Module1
     string subject = "";
     string from = Username() + "@" + Dns.GetHostName();
     string host = "127.0.0.1";
-    Exception parseException = null;
     try {
     for(int i = 0; i < args.Length; i++) {
       if(0 == args[i].CompareTo("-s")) {
@@ -72,8 +71,7 @@ class Module1
     }
     }
     catch(Exception e) {
-      parseException = e;
-      Console.Error.WriteLine("error: " + parseException.Message);
+      Console.Error.WriteLine("error: " + e.Message);
       Usage(1);
     }
 
@@ -82,7 +80,6 @@ class Module1
       Usage(2);
     }
 
-    Exception e3 = null;
     SmtpClient mailClient = null;
     MailMessage message = null;
     try {
@@ -98,8 +95,7 @@ class Module1
       mailClient.Send(message);
     }
     catch(Exception e2) {
-      e3 = e2;
-      Console.Error.WriteLine("error: " + e3.Message);
+      Console.Error.WriteLine("error: " + e2.Message);
       Usage(3);
     }
     return 0;
